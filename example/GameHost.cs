@@ -4,9 +4,10 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using StonewardsUndoRingSelection;
 using UnityEngine.UIElements;
 
-namespace StonewardsUndoRingSelection.Example
+namespace UndoRingSelection.Example
 {
     public sealed class GameHost
     {
@@ -44,10 +45,10 @@ namespace StonewardsUndoRingSelection.Example
             return number >= 1 && number <= cards.Count ? cards[number - 1] : null;
         }
 
-        /// <summary>The dialog's texts in order (title, selected ring, hint), or null when no dialog is open.</summary>
+        /// <summary>The texts of the dialog that holds CONFIRM, in order (title, selected ring, hint), or null when none is open.</summary>
         public string[] DialogTexts()
         {
-            var dialog = Popup?.Q<VisualElement>("stonewards-undo-ring-selection-confirmation");
+            var dialog = DialogButton("CONFIRM")?.parent?.parent;
             return dialog == null ? null : Descendants<Label>(dialog).Select(label => label.text).ToArray();
         }
 

@@ -4,7 +4,7 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using StonewardsUndoRingSelection.Example;
+using UndoRingSelection.Example;
 using UnityEngine.UIElements;
 
 var host = new GameHost();
