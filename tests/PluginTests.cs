@@ -160,9 +160,9 @@ namespace UndoRingSelection.Tests
         }
 
         [Theory]
-        [InlineData("fire_ring=Fire Ring", "<color=red>Blaze</color> Ring", "Blaze Ring")]
-        [InlineData("fire_ring=Fire Ring", "FIRE RING", "Fire Ring")]
-        [InlineData("fire_ring=Fire Ring", "Legendary", "Fire Ring")]
+        [InlineData("fire_ring=Ring of Embers", "<color=red>Blaze</color> Ring", "Blaze Ring")]
+        [InlineData("fire_ring=Ring of Embers", "RING OF EMBERS", "Ring of Embers")]
+        [InlineData("fire_ring=Ring of Embers", "Legendary", "Ring of Embers")]
         [InlineData("fire_ring-ii", null, "Fire Ring Ii")]
         [InlineData("ring_of_the_tide_that_rises_over_the_drowned_towers_of_the_old_coast", null,
             "Ring Of The Tide That Rises Over The Drowned Towers Of The Old...")]
