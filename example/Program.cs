@@ -38,16 +38,19 @@ while ((line = Console.ReadLine()) != null)
         case "cancel":
         case "hover" when target == "confirm" || target == "cancel":
         case "leave" when target == "confirm" || target == "cancel":
-            var button = host.DialogButton((words.Length == 1 ? words[0] : target).ToUpperInvariant());
+            var pointer = words[0] == "hover" || words[0] == "leave";
+            var button = host.DialogButton((pointer ? target : words[0]).ToUpperInvariant());
             if (button == null)
             {
                 Console.WriteLine("No dialog is open.");
                 continue;
             }
-            if (words[0] == "hover") button.SendEvent(new PointerEnterEvent());
-            else if (words[0] == "leave") button.SendEvent(new PointerLeaveEvent());
-            else button.SendEvent(new ClickEvent());
-            if (words.Length == 2) Console.WriteLine(button.text + " shows " + button.style.backgroundImage.texture?.name);
+            if (!pointer) button.SendEvent(new ClickEvent());
+            else
+            {
+                button.SendEvent(words[0] == "hover" ? new PointerEnterEvent() : (EventBase)new PointerLeaveEvent());
+                Console.WriteLine(button.text + " shows " + button.style.backgroundImage.texture?.name);
+            }
             break;
         case "draft":
             host.Deal(words.Skip(1));
