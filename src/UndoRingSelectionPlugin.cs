@@ -474,7 +474,7 @@ namespace StonewardsUndoRingSelection
 
         private static string FindTitleInVisualTree(VisualElement element, int depth)
         {
-            if (element == null || depth > CornerSlice) return null;
+            if (element == null || depth > 12) return null;
             if (element is Label label)
             {
                 var text = CleanGameText(label.text);
