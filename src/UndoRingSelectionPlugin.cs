@@ -65,10 +65,9 @@ namespace StonewardsUndoRingSelection
             {
                 _harmony = new Harmony(PluginGuid);
                 _harmony.PatchAll(typeof(UndoRingSelectionPlugin).Assembly);
-                var parameters = _onUpgradeClicked.GetParameters();
                 var names = new List<string>();
-                foreach (var parameter in parameters) names.Add(parameter.ParameterType.Name + " " + parameter.Name);
-                Logger.LogInfo("Undo Ring Selection 0.2.2 loaded. Native callback (" + string.Join(", ", names) + "); card clicks intercepted before PerformAction.");
+                foreach (var parameter in _onUpgradeClicked.GetParameters()) names.Add(parameter.ParameterType.Name + " " + parameter.Name);
+                Logger.LogInfo("Undo Ring Selection " + PluginVersion + " loaded. Native callback (" + string.Join(", ", names) + "); card clicks intercepted before PerformAction.");
             }
             catch (Exception exception)
             {
