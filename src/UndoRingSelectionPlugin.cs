@@ -384,8 +384,7 @@ namespace StonewardsUndoRingSelection
                 if (_pending != null && _pending.Menu == menu) return false;
                 if (ReadMember(card, "isShowing") is bool showing && showing) return true;
                 if (ReadMember(card, "isHiding") is bool hiding && hiding) return true;
-                var value = ReadMember(card, "DraftChoice");
-                if (!(value is RogueLikeUpgradeManager.UpgradeDraftChoice choice) || !choice.IsValid) return true;
+                if (!(ReadMember(card, "DraftChoice") is RogueLikeUpgradeManager.UpgradeDraftChoice choice) || !choice.IsValid) return true;
                 return Intercept(menu, new object[] { choice });
             }
             catch (Exception exception)
@@ -451,8 +450,7 @@ namespace StonewardsUndoRingSelection
         private static string FindNativeCardTitle(object card)
         {
             if (card == null) return null;
-            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-            var fields = card.GetType().GetFields(flags);
+            var fields = card.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             foreach (var field in fields)
             {
                 if (!typeof(Label).IsAssignableFrom(field.FieldType)) continue;
